@@ -295,8 +295,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        // Only R, G and B cross between the WPF and System.Drawing colours. Alpha is dropped, and
-        // the result is rebuilt opaque with FromRgb.
+        // Only R, G and B cross between the state's and the dialog's colours. Alpha is dropped, and
+        // the result is rebuilt opaque with FromArgb(r, g, b).
         using var colorDialog = new System.Windows.Forms.ColorDialog
         {
             FullOpen = true,
@@ -308,7 +308,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        var color = System.Windows.Media.Color.FromRgb(colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B);
+        var color = System.Drawing.Color.FromArgb(colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B);
 
         await RunBusyAsync(async () =>
         {
@@ -749,15 +749,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// returns the fixed fallback colour. Only the length is checked, and Convert.ToByte throws on
     /// non-hex characters.
     /// </summary>
-    private static System.Windows.Media.Color ParseHexColor(string hex)
+    private static System.Drawing.Color ParseHexColor(string hex)
     {
         var normalized = hex.TrimStart('#');
         if (normalized.Length != 6)
         {
-            return System.Windows.Media.Color.FromRgb(0xFF, 0x6A, 0x4E);
+            return System.Drawing.Color.FromArgb(0xFF, 0x6A, 0x4E);
         }
 
-        return System.Windows.Media.Color.FromRgb(
+        return System.Drawing.Color.FromArgb(
             Convert.ToByte(normalized[..2], 16),
             Convert.ToByte(normalized[2..4], 16),
             Convert.ToByte(normalized[4..], 16));
@@ -805,7 +805,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             _isCheckingForUpdates = true;
             NotifyUpdateProperties();
-            var manager = new UpdateManager(new GiteaSource(GiteaRepoUrl));
+            var manager = new UpdateManager(new GiteaSource(GiteaRepoUrl, null, false));
 
             // False when the app was not installed through the Velopack setup, for example when
             // run straight from build output. No update calls are possible then.
@@ -845,7 +845,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     UpdateStatusText = "Güncelleme uygulanıyor...";
                     // Velopack's updater waits for this process to exit before applying, hence the
                     // Close() right after.
-                    await manager.WaitExitThenApplyUpdatesAsync(pendingVersion);
+                    manager.WaitExitThenApplyUpdates(pendingVersion);
                     Close();
                 }
 
@@ -901,7 +901,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             _updatePendingRestart = true;
             UpdateStatusText = "Güncelleme uygulanıyor...";
             NotifyUpdateProperties();
-            await manager.WaitExitThenApplyUpdatesAsync(update.TargetFullRelease);
+            manager.WaitExitThenApplyUpdates(update.TargetFullRelease);
             Close();
         }
         catch (Exception ex)

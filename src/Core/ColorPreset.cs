@@ -1,0 +1,3 @@
+namespace RgbLedStripController.Core;
+
+public sealed record ColorPreset(string Name, string Hex);

@@ -1,0 +1,9 @@
+namespace RgbLedStripController.Core;
+
+public enum DeviceConnectionStatus
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Faulted
+}

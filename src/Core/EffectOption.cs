@@ -1,0 +1,3 @@
+namespace RgbLedStripController.Core;
+
+public sealed record EffectOption(byte PatternId, string Name, bool SupportsSpeed);
