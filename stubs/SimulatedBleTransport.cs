@@ -44,11 +44,11 @@ public sealed class SimulatedAirspace
         return strip;
     }
 
-    public bool IsInRange(SimulatedStrip strip) => _inRange.Contains(strip);
+    internal bool IsInRange(SimulatedStrip strip) => _inRange.Contains(strip);
 
-    public SimulatedStrip? Find(ulong addressValue) => _inRange.FirstOrDefault(strip => strip.AddressValue == addressValue);
+    internal SimulatedStrip? Find(ulong addressValue) => _inRange.FirstOrDefault(strip => strip.AddressValue == addressValue);
 
-    public IReadOnlyList<SimulatedStrip> StripsInRange => _inRange.ToArray();
+    internal IReadOnlyList<SimulatedStrip> StripsInRange => _inRange.ToArray();
 
     /// <summary>
     /// The strip stops answering: every link to it drops, as a real disconnect would report.
