@@ -163,9 +163,8 @@ public sealed class MultiDeviceController : IAsyncDisposable
         await SendAsync(ElkBledomProtocol.CreateColorCommand(color), $"Renk: #{color.R:X2}{color.G:X2}{color.B:X2}", () =>
         {
             _state.SelectedColor = color;
-            _state.CurrentMode = LightingMode.Color;
             _settings.Color = ColorTranslator.ToHtml(color);
-            _settings.Mode = LightingMode.Color;
+            SwitchMode(LightingMode.Color);
         });
     }
 
@@ -183,9 +182,8 @@ public sealed class MultiDeviceController : IAsyncDisposable
         await SendAsync(ElkBledomProtocol.CreateEffectCommand(patternId), $"Efekt: 0x{patternId:X2}", () =>
         {
             _state.SelectedEffectId = patternId;
-            _state.CurrentMode = LightingMode.Effect;
             _settings.EffectId = patternId;
-            _settings.Mode = LightingMode.Effect;
+            SwitchMode(LightingMode.Effect);
         });
     }
 
@@ -208,9 +206,8 @@ public sealed class MultiDeviceController : IAsyncDisposable
         await SendAsync(ElkBledomProtocol.CreateGrayscaleCommand(level), $"Gri ton: %{level}", () =>
         {
             _state.GrayscaleLevel = level;
-            _state.CurrentMode = LightingMode.Grayscale;
             _settings.GrayscaleLevel = level;
-            _settings.Mode = LightingMode.Grayscale;
+            SwitchMode(LightingMode.Grayscale);
         });
     }
 
@@ -224,9 +221,8 @@ public sealed class MultiDeviceController : IAsyncDisposable
         await SendAsync(ElkBledomProtocol.CreateTemperatureCommand(level), $"Renk sıcaklığı: %{level}", () =>
         {
             _state.TemperatureLevel = level;
-            _state.CurrentMode = LightingMode.Temperature;
             _settings.TemperatureLevel = level;
-            _settings.Mode = LightingMode.Temperature;
+            SwitchMode(LightingMode.Temperature);
         });
     }
 
@@ -268,6 +264,12 @@ public sealed class MultiDeviceController : IAsyncDisposable
         applyChange();
         _state.StatusText = statusText;
         await _settingsStore.SaveAsync(_settings);
+    }
+
+    private void SwitchMode(LightingMode mode)
+    {
+        _state.CurrentMode = mode;
+        _settings.Mode = mode;
     }
 
     private async Task ReleaseAsync(ControlTarget target)
