@@ -63,6 +63,13 @@ public sealed class BleDeviceService : IBleTransport, IAsyncDisposable
 
     public async Task ConnectAsync(BleScanResult device, CancellationToken cancellationToken = default)
     {
+        // A different lamp releases the device and characteristics cached for the previous one,
+        // so writes go to the lamp selected now.
+        if (_targetDevice?.AddressValue != device.AddressValue)
+        {
+            ClearDevice(clearTarget: false);
+        }
+
         _targetDevice = device;
         _isManualDisconnect = false;
         RaiseConnectionStatus(DeviceConnectionStatus.Connecting);
@@ -133,7 +140,7 @@ public sealed class BleDeviceService : IBleTransport, IAsyncDisposable
 
             // Once any writable characteristic is cached, the connection is treated as ready
             // without re-querying GATT; the cache is emptied by ClearGatt when the device reports
-            // a disconnect.
+            // a disconnect or a write fails.
             if (_preferredCharacteristic is not null || _writeCharacteristics.Count > 0)
             {
                 RaiseConnectionStatus(DeviceConnectionStatus.Connected);
@@ -211,6 +218,7 @@ public sealed class BleDeviceService : IBleTransport, IAsyncDisposable
             // walks the remaining fallback characteristics.
             if (allowRetry)
             {
+                ClearGatt();
                 await EnsureCharacteristicReadyAsync(cancellationToken);
                 await WriteCoreAsync(payload, cancellationToken, allowRetry: false);
                 return;
@@ -406,7 +414,8 @@ public sealed class BleDeviceService : IBleTransport, IAsyncDisposable
             yield return _preferredCharacteristic;
         }
 
-        foreach (var characteristic in _writeCharacteristics)
+        // A snapshot, because a disconnect reported on the device's event thread clears the list.
+        foreach (var characteristic in _writeCharacteristics.ToArray())
         {
             if (!ReferenceEquals(characteristic, _preferredCharacteristic))
             {
