@@ -19,7 +19,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private const string GiteaRepoUrl = "https://git.solvovan.example/solvovan/rgb-led-strip-controller";
 
     private readonly MultiDeviceController _controller;
-    private String _updateStatusText = "Güncelleme kontrolü hazır.";
+    private string _updateStatusText = "Güncelleme kontrolü hazır.";
     private bool _brightnessCommitPending;
     private bool _temperatureCommitPending;
     private bool _isBusy;
@@ -31,7 +31,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private string _aliasEditorText = string.Empty;
     private BleScanResult? _selectedDevice;
 
-    public String VersionDisplay { get; } = "v" + GetApplicationVersion();
+    public string VersionDisplay { get; } = "v" + GetApplicationVersion();
 
     public MainWindow()
     {
